@@ -254,10 +254,6 @@ namespace SQLite2CELib
             var funcParamExpressionAsString = new StringBuilder();
             var columnsInQuery = new List<KeyValuePair<string, PropertyDetails>>();
 
-            ExtractSelectExpression(functionCallExpression.Parameters[0], ref funcParamExpressionAsString, ref columnsInQuery, false);
-
-            var linqExpForLambdaExpInAggFunc = AppendLambdaExpressionVarToColumns(funcParamExpressionAsString, columnsInQuery);
-            
             if (functionCallExpression.FunctionName.Value.ToUpper(CultureInfo.InvariantCulture) == "COUNT")
             {
                 // The post-increment uses the current index in the name and then advances the
@@ -266,6 +262,10 @@ namespace SQLite2CELib
                 _fieldNameAndTypeInfo.Add(keyInTypeInfo, new PropertyDetails{TypeInfo = typeof(int)});
                 return string.Format(CultureInfo.InvariantCulture, _linqGroupingClauseForCountFunc, keyInTypeInfo);
             }
+
+            ExtractSelectExpression(functionCallExpression.Parameters[0], ref funcParamExpressionAsString, ref columnsInQuery, false);
+
+            var linqExpForLambdaExpInAggFunc = AppendLambdaExpressionVarToColumns(funcParamExpressionAsString, columnsInQuery);
 
             linqExp = OperatorMappings.GetAggregateFunctionMapping(functionCallExpression.FunctionName.Value);
             keyInTypeInfo = linqExp + "_ComputedColumn" + _computedColumCount++;
