@@ -162,7 +162,7 @@ namespace SQLite2CEUI
                         if (statement is SelectStatement)
                         {
                             var builder = new BuildLinqForSelectStatement();
-                            var generatedLinq = builder.GenerateLinq(statement as SelectStatement, helper, ref errors);
+                            var generatedLinq = builder.GenerateLinq(statement as SelectStatement, helper, out errors);
                             if (generatedLinq != null)
                             {
                                 // Each SELECT replaces the text, so with several statements only
@@ -206,11 +206,11 @@ namespace SQLite2CEUI
                     skipViews: true,
                     inPath: txtSQLiteFilePath.Text, 
                     outPath: sdfLocation,
-                    primaryKeyPath: string.Empty,
-                    foreignKeyPath: string.Empty,
+                    reportPath: string.Empty,
+                    settingsPath: string.Empty,
                     overwriteOutput: true,
-                    skipIndexes: true,
-                    disposeReferMode: false);
+                    skipTriggers: true,
+                    skipData: false);
 
                 converter.Convert();
                 // Written here on the worker thread and read by btnConvert_Click, which treats an
