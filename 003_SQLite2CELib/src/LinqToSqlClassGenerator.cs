@@ -42,11 +42,11 @@ namespace SQLite2CELib
            
             // The output file is "<dir>\<dbname>.cs". For example, C:\db\Shop.sdf produces
             // C:\db\Shop.cs, and the context class is named Shop.
-            strCmdText = string.Format(CultureInfo.InvariantCulture, SqlMetalCmdFormat, ceDBPath, ceDbDirName + "\\" + fileNameWithExtn);
+            strCmdText = string.Format(CultureInfo.InvariantCulture, SqlMetalCmdFormat, ceDBPath, Path.Combine(ceDbDirName, fileNameWithExtn));
 
             ExecCommand(strCmdText);
 
-            CommentOutIncompatibleCtor(contextClassName, ceDbDirName + "\\" + fileNameWithExtn);
+            CommentOutIncompatibleCtor(contextClassName, Path.Combine(ceDbDirName, fileNameWithExtn));
 
             return fileNameWithExtn;
         }
@@ -58,7 +58,7 @@ namespace SQLite2CELib
         private void ExecCommand(string sqlMetalCommandArgs)
         {
             var procStartInfo = new ProcessStartInfo();
-            procStartInfo.FileName = @".\SqlMetal.exe";
+            procStartInfo.FileName = Path.Combine(".", "SqlMetal.exe");
             procStartInfo.Arguments = sqlMetalCommandArgs;
             // Input is redirected but never written to. The output streams are read asynchronously
             // so a full pipe cannot block WaitForExit.
@@ -139,7 +139,7 @@ namespace SQLite2CELib
         {
             var addLineComment = true;
             var tmpFileNameWithExtn = Guid.NewGuid() + ".cs";
-            var modifiedCodeFilePath = Environment.GetEnvironmentVariable("TEMP") + "\\" + tmpFileNameWithExtn;
+            var modifiedCodeFilePath = Path.Combine(Path.GetTempPath(), tmpFileNameWithExtn);
 
             using (var fsInput = new FileStream(actualCodeFilePath, FileMode.Open))
             {
