@@ -345,7 +345,7 @@ namespace SQLite2CELib
             var linqStr = linqQuery.ToString();
 
             Regex regex = new Regex(@"\sselect*\snew*\s{*\s*.*\s=", RegexOptions.Multiline);
-            linqStr = regex.Replace(linqStr, "select");
+            linqStr = regex.Replace(linqStr, " select");
 
             var lastIndex = linqStr.LastIndexOf("}", StringComparison.Ordinal);
             return linqStr.Remove(lastIndex, 1);
