@@ -1,7 +1,5 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
-using Microsoft.CSharp;
 using SQLite2CELib;
 using Xunit;
 
@@ -88,10 +86,8 @@ CREATE VIEW CityTotals AS SELECT c.City, SUM(o.Total) FROM Customers c INNER JOI
 
             Assert.Contains("View CityTotals written to", File.ReadAllText(Path.Combine(folder, "report.txt")));
             Assert.Contains("IEnumerable<BigOrders> GetResults(shop context)", File.ReadAllText(Path.Combine(folder, "BigOrders.cs")));
-            var parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Core.dll", "System.Data.Linq.dll" }, Path.Combine(folder, "views.dll"));
-            var results = new CSharpCodeProvider().CompileAssemblyFromFile(parameters,
+            TestDatabase.Compile(Path.Combine(folder, "views.dll"),
                 Path.Combine(folder, "shop.cs"), Path.Combine(folder, "BigOrders.cs"), Path.Combine(folder, "CityTotals.cs"));
-            Assert.Empty(results.Errors);
 
             string skipped = TestDatabase.NewFolder();
             Convert(input, Path.Combine(skipped, "shop.sdf"), skipViews: true);

@@ -1,8 +1,6 @@
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Microsoft.CSharp;
 using Microsoft.Data.Schema.ScriptDom.Sql;
 using SQLite2CELib;
 using Xunit;
@@ -26,10 +24,7 @@ namespace SQLite2CE.Tests
                 skipViews: true, skipTriggers: true, skipData: false);
             converter.Convert();
 
-            var parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Core.dll", "System.Data.Linq.dll" }, Path.Combine(folder, "shop.dll"));
-            var results = new CSharpCodeProvider().CompileAssemblyFromFile(parameters, Path.Combine(folder, "shop.cs"));
-            Assert.Empty(results.Errors);
-            Helper.Initialize(parameters.OutputAssembly);
+            Helper.Initialize(TestDatabase.Compile(Path.Combine(folder, "shop.dll"), Path.Combine(folder, "shop.cs")));
         }
     }
 

@@ -1,11 +1,14 @@
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
+using Microsoft.CSharp;
 using Mono.Data.Sqlite;
+using Xunit;
 
 namespace SQLite2CE.Tests
 {
     /// <summary>
-    /// SQLite files made for a test, each in a new folder of its own.
+    /// SQLite files made for a test, each in a new folder of its own, and the generated classes compiled.
     /// </summary>
     static class TestDatabase
     {
@@ -46,6 +49,16 @@ INSERT INTO Orders VALUES (1, 1, 20.5, '2024-02-01'), (2, 1, 7, '2024-03-01'), (
                     return command.ExecuteScalar();
                 }
             }
+        }
+
+        /// <summary>
+        /// Compiles generated classes with the references that the window gives them.
+        /// </summary>
+        public static string Compile(string assembly, params string[] sources)
+        {
+            var parameters = new CompilerParameters(new[] { "System.dll", "System.Data.dll", "System.Core.dll", "System.Data.Linq.dll" }, assembly);
+            Assert.Empty(new CSharpCodeProvider().CompileAssemblyFromFile(parameters, sources).Errors);
+            return assembly;
         }
     }
 }
