@@ -190,18 +190,20 @@ namespace SQLite2CELib
             // declared type, which turns REAL into float and fails on a date column holding other text.
             using (var select = new SqliteCommand("SELECT +" + string.Join(", +", columnNames) + " FROM [" + tableName + "]", liteConnection))
             using (var reader = select.ExecuteReader())
+            using (var command = new SqlCeCommand(insert, ceConnection))
             {
+                command.Transaction = transaction;
+                for (int index = 0; index < columnNames.Count; index++)
+                {
+                    command.Parameters.AddWithValue("@p" + index, DBNull.Value);
+                }
                 while (reader.Read())
                 {
-                    using (var command = new SqlCeCommand(insert, ceConnection))
+                    for (int index = 0; index < columnNames.Count; index++)
                     {
-                        command.Transaction = transaction;
-                        for (int index = 0; index < columnNames.Count; index++)
-                        {
-                            command.Parameters.AddWithValue("@p" + index, reader.GetValue(index));
-                        }
-                        command.ExecuteNonQuery();
+                        command.Parameters[index].Value = reader.GetValue(index);
                     }
+                    command.ExecuteNonQuery();
                     rowCount++;
                 }
                 transaction.Commit();
@@ -269,8 +271,9 @@ namespace SQLite2CELib
             });
             foreach (var view in views)
             {
-                _sbReport.AppendLine(File.Exists(ViewPath(outDir, view))
-                    ? "View " + view.ViewName + " written to " + ViewPath(outDir, view)
+                string viewPath = ViewPath(outDir, view);
+                _sbReport.AppendLine(File.Exists(viewPath)
+                    ? "View " + view.ViewName + " written to " + viewPath
                     : "View " + view.ViewName + " not converted");
             }
         }
