@@ -118,7 +118,7 @@ namespace SQLite2CELib
 
         public object ExtractValFromLiteral(Literal literal, Type dotNetTypeForLiteralValue)
         {
-            if (dotNetTypeForLiteralValue == typeof(bool))
+            if (dotNetTypeForLiteralValue == typeof(bool) || dotNetTypeForLiteralValue == typeof(bool?))
             {
                 // Booleans are stored as integers, so only "1" maps to true and any other literal
                 // becomes false.

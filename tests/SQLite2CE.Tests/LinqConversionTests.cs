@@ -73,6 +73,7 @@ namespace SQLite2CE.Tests
                 Flat(Convert("SELECT Id FROM Orders WHERE Placed BETWEEN DATETIME('2024-01-01') AND DATETIME('2024-12-31')")));
             Assert.Contains("where object.Equals(eachCustomers.City, null) == true || object.Equals(eachCustomers.Joined, null) == false select",
                 Flat(Convert("SELECT Name FROM Customers WHERE City IS NULL OR Joined IS NOT NULL")));
+            Assert.Contains("where eachCustomers.Vip == true select", Flat(Convert("SELECT Name FROM Customers WHERE Vip = 1")));
         }
 
         [Fact]

@@ -13,9 +13,9 @@ namespace SQLite2CE.Tests
     static class TestDatabase
     {
         public const string Shop = @"
-CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, City varchar(20), Joined date);
+CREATE TABLE Customers (Id INTEGER PRIMARY KEY, Name TEXT NOT NULL, City varchar(20), Joined date, Vip boolean);
 CREATE TABLE Orders (Id INTEGER PRIMARY KEY, CustomerId integer NOT NULL REFERENCES Customers(Id), Total real, Placed datetime);
-INSERT INTO Customers VALUES (1, 'Ann', 'Oslo', '2024-01-05'), (2, 'Bob', NULL, NULL);
+INSERT INTO Customers VALUES (1, 'Ann', 'Oslo', '2024-01-05', 1), (2, 'Bob', NULL, NULL, NULL);
 INSERT INTO Orders VALUES (1, 1, 20.5, '2024-02-01'), (2, 1, 7, '2024-03-01'), (3, 2, 99.9, NULL);";
 
         public static string NewFolder()
