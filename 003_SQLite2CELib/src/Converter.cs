@@ -201,6 +201,8 @@ namespace SQLite2CELib
                 {
                     for (int index = 0; index < columnNames.Count; index++)
                     {
+                        // Each value goes in with its own type, not the one its parameter took first.
+                        command.Parameters[index].ResetDbType();
                         command.Parameters[index].Value = reader.GetValue(index);
                     }
                     command.ExecuteNonQuery();

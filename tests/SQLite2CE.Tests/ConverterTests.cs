@@ -25,7 +25,8 @@ namespace SQLite2CE.Tests
         {
             string folder = TestDatabase.NewFolder();
             string input = TestDatabase.Create(folder, TestDatabase.Shop
-                + "CREATE TRIGGER trgOrders AFTER INSERT ON Orders BEGIN UPDATE Customers SET City = 'Rome' WHERE Id = NEW.CustomerId; END;");
+                + "CREATE TRIGGER trgOrders AFTER INSERT ON Orders BEGIN UPDATE Customers SET City = 'Rome' WHERE Id = NEW.CustomerId; END;"
+                + "CREATE TABLE Prices (Id INTEGER PRIMARY KEY, Price decimal(10,2), Note); INSERT INTO Prices VALUES (1, 80, 'first'), (2, 250.5, x'0102');");
             string output = Path.Combine(folder, "shop.sdf");
 
             Convert(input, output);
@@ -34,6 +35,8 @@ namespace SQLite2CE.Tests
             Assert.Equal(2L, TestDatabase.Scalar(output, "SELECT COUNT(*) FROM Customers"));
             Assert.Equal(99.9, TestDatabase.Scalar(output, "SELECT Total FROM Orders WHERE Id = 3"));
             Assert.Equal("2024-01-05", TestDatabase.Scalar(output, "SELECT Joined || '' FROM Customers WHERE Id = 1"));
+            Assert.Equal("250.5", TestDatabase.Scalar(output, "SELECT Price || '' FROM Prices WHERE Id = 2"));
+            Assert.Equal("blob 0102", TestDatabase.Scalar(output, "SELECT typeof(Note) || ' ' || hex(Note) FROM Prices WHERE Id = 2"));
             string report = File.ReadAllText(Path.Combine(folder, "report.txt"));
             Assert.Contains("Table Orders: 3 rows", report);
             Assert.Contains("Trigger trgOrders not converted", report);
