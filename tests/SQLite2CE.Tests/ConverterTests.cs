@@ -17,7 +17,7 @@ namespace SQLite2CE.Tests
 
         private static string TableSql(string sdf, string table)
         {
-            return (string)TestDatabase.Scalar(sdf, "SELECT sql FROM sqlite_master WHERE name = '" + table + "'");
+            return (string)TestDatabase.Scalar(sdf, "SELECT sql FROM sqlite_master WHERE name = @p0", table);
         }
 
         [Fact]

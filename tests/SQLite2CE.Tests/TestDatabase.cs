@@ -39,13 +39,17 @@ INSERT INTO Orders VALUES (1, 1, 20.5, '2024-02-01'), (2, 1, 7, '2024-03-01'), (
             return path;
         }
 
-        public static object Scalar(string path, string sql)
+        public static object Scalar(string path, string sql, params object[] values)
         {
             using (var connection = new SqliteConnection("Data Source=" + path))
             {
                 connection.Open();
                 using (var command = new SqliteCommand(sql, connection))
                 {
+                    for (int index = 0; index < values.Length; index++)
+                    {
+                        command.Parameters.AddWithValue("@p" + index, values[index]);
+                    }
                     return command.ExecuteScalar();
                 }
             }
