@@ -33,8 +33,11 @@ namespace SQLite2CELib
         #region Templates
 
         private const string _linqQueryOrderClause = "orderby {0} {1}";
+        private const string _linqQueryThenOrderClause = ", {0} {1}";
         private const string _linqQueryOrderByAscLambda = ".OrderBy(p => p.{0})";
         private const string _linqQueryOrderByDescLambda = ".OrderByDescending(p => p.{0})";
+        private const string _linqQueryThenByAscLambda = ".ThenBy(p => p.{0})";
+        private const string _linqQueryThenByDescLambda = ".ThenByDescending(p => p.{0})";
 
         #endregion
 
@@ -102,10 +105,9 @@ namespace SQLite2CELib
         }
 
         /// <summary>
-        /// A compound query is wrapped in brackets and sorted with OrderBy calls appended after it.
-        /// Only plain column references are accepted, and only the first identifier part is used.
-        /// Each extra column appends a fresh OrderBy, so the last column appended decides the final
-        /// order.
+        /// A compound query is wrapped in brackets and sorted with an OrderBy call appended after it,
+        /// and a ThenBy for each further column. Only plain column references are accepted, and the
+        /// column's own name, its last identifier part, is used.
         /// </summary>
         private void ProcessOrderByClauseForBinarySelect(OrderByClause orderByClause, ref StringBuilder linqQuery)
         {
@@ -116,6 +118,7 @@ namespace SQLite2CELib
                 return;
             }
             WrapQueryInsideBracket(ref linqQuery);
+            bool isFirstColumn = true;
             foreach (ExpressionWithSortOrder orderElement in orderByClause.OrderByElements)
             {
                 Column column = orderElement.Expression as Column;
@@ -123,12 +126,15 @@ namespace SQLite2CELib
                 {
                     throw new NotSupportedException("Order by clause has some unsupported tsql syntax.");
                 }
+                string columnName = column.Identifiers[column.Identifiers.Count - 1].Value;
                 if (orderElement.SortOrder == SortOrder.Descending)
                 {
-                    linqQuery.AppendFormat(_linqQueryOrderByDescLambda, column.Identifiers[0].Value);
+                    linqQuery.AppendFormat(isFirstColumn ? _linqQueryOrderByDescLambda : _linqQueryThenByDescLambda, columnName);
+                    isFirstColumn = false;
                     continue;
                 }
-                linqQuery.AppendFormat(_linqQueryOrderByAscLambda, column.Identifiers[0].Value);
+                linqQuery.AppendFormat(isFirstColumn ? _linqQueryOrderByAscLambda : _linqQueryThenByAscLambda, columnName);
+                isFirstColumn = false;
             }
         }
 
@@ -156,6 +162,7 @@ namespace SQLite2CELib
                 {
                     first = ChangePropertyNameForAnonymousTypeInSelect(first, _fieldNameAndTypeInfo,
                                                                        firstQueryPropNameAndDetailsMappings);
+                    _fieldNameAndTypeInfo.Clear();
                 }
             }
             else if (binaryQueryExpression.FirstQueryExpression is BinaryQueryExpression)
@@ -165,7 +172,9 @@ namespace SQLite2CELib
 
             // Now parse the second Query expression
             _tablesInQuery.Clear();
-            // Clearing the table list keeps the second select from seeing tables of the first.
+            _entityNameAndLeftJoinedEntityName.Clear();
+            // Clearing the table list and left-join renames keeps the second select from seeing
+            // tables of the first.
             if (binaryQueryExpression.SecondQueryExpression is QuerySpecification)
             {
                 second = ProcessQuerySpecs(binaryQueryExpression.SecondQueryExpression as QuerySpecification);
@@ -181,6 +190,7 @@ namespace SQLite2CELib
                 {
                     second = ChangePropertyNameForAnonymousTypeInSelect(second, _fieldNameAndTypeInfo,
                                                                        firstQueryPropNameAndDetailsMappings);
+                    _fieldNameAndTypeInfo.Clear();
                 }
             }
             else if (binaryQueryExpression.SecondQueryExpression is BinaryQueryExpression)
@@ -210,9 +220,9 @@ namespace SQLite2CELib
         /// </summary>
         private StringBuilder ProcessQuerySpecs(QuerySpecification querySpecs, OrderByClause orderByClause = null)
         {
-            // Clause builders are fields, and only assigned when their clause is present, so a
-            // where, group by or distinct from an earlier select in a compound query carries into
-            // later ones.
+            // Clause builders are fields, cleared here so a where, group by or distinct from an
+            // earlier select in a compound query does not carry into later ones.
+            _whereClause = _groupByClause = _uniqueRowFilterClause = null;
             WhereClauseConverter whereClauseConverter;
             SelectClauseConverter selectClauseConverter;
             FromClauseConverter fromClauseConverter;
@@ -258,9 +268,9 @@ namespace SQLite2CELib
         {
             int currentCount = 0;
             string inputLinq = inputLinqQuery.ToString();
-            // Matches the property name followed by " =" inside "select new {"; the name is
+            // Matches the whole property name followed by " =" inside "select new {"; the name is
             // inserted unescaped, so names with regex characters would change the pattern.
-            string pattern = @"(\sselect*\snew*\s{{\s*.*)({0})(\s=)";
+            string pattern = @"(\sselect*\snew*\s{{\s*.*)\b({0})(\s=)";
 
             foreach (KeyValuePair<string, PropertyDetails> currentPropName in currentPropertyNames)
             {
@@ -284,9 +294,10 @@ namespace SQLite2CELib
             {
                 column = utils.ExtractValueFromExpression(orderExpression.Expression, out fieldInfo, null, false).ToString();
                 orderType = OperatorMappings.GetMapping(orderExpression.SortOrder);
-                linqOrderByClause.AppendFormat(_linqQueryOrderClause, column, orderType);
-                linqOrderByClause.Append(Environment.NewLine);
+                // Further columns are further keys of one orderby, so the first stays the primary sort.
+                linqOrderByClause.AppendFormat(linqOrderByClause.Length == 0 ? _linqQueryOrderClause : _linqQueryThenOrderClause, column, orderType);
             }
+            linqOrderByClause.Append(Environment.NewLine);
         }
 
         /// <summary>

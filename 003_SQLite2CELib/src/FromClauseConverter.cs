@@ -105,9 +105,10 @@ namespace SQLite2CELib
 
         /// <summary>
         /// Walks the join tree depth-first, left side before right. The first table reached becomes
-        /// the "from" range, and every later table is joined against the text already built.
+        /// the "from" range, and every later table is joined against the text already built. A join
+        /// nested on the right of outerJoin joins its first table on outerJoin's condition.
         /// </summary>
-        private void ProcessJoinClause(QualifiedJoin joinClause, ref StringBuilder linqFromClause)
+        private void ProcessJoinClause(QualifiedJoin joinClause, ref StringBuilder linqFromClause, QualifiedJoin outerJoin = null)
         {
             if (joinClause == null)
             {
@@ -150,7 +151,7 @@ namespace SQLite2CELib
                     lhsExp = new StringBuilder();
                     rhsExp = new StringBuilder();
                     //In this case, FirstTableSource is the RHS table as it's from a qualified join further up in the tree.
-                    ExtractJoinExpression(joinClause.SearchCondition as BinaryExpression, typeNameForTableName, ref lhsExp, ref rhsExp);
+                    ExtractJoinExpression((outerJoin ?? joinClause).SearchCondition as BinaryExpression, typeNameForTableName, ref lhsExp, ref rhsExp);
                    
                     //Remove the trailing comma from exp.
                     RemoveCommaFromEndOfStr(ref lhsExp);
@@ -166,7 +167,7 @@ namespace SQLite2CELib
             {
                 // A nested join is emitted first, so its tables exist as range variables before
                 // this node's condition refers to them.
-                ProcessJoinClause(joinClause.FirstTableSource as QualifiedJoin, ref linqFromClause);
+                ProcessJoinClause(joinClause.FirstTableSource as QualifiedJoin, ref linqFromClause, outerJoin);
             }
 
             if (joinClause.SecondTableSource is SchemaObjectTableSource)
@@ -211,7 +212,7 @@ namespace SQLite2CELib
             }
             else
             {
-                ProcessJoinClause(joinClause.SecondTableSource as QualifiedJoin, ref linqFromClause);
+                ProcessJoinClause(joinClause.SecondTableSource as QualifiedJoin, ref linqFromClause, joinClause);
             }
         }
 
@@ -247,9 +248,10 @@ namespace SQLite2CELib
 
         /// <summary>
         /// Conditions are flattened into parallel key lists. A leaf compares a column, and any
-        /// non-leaf is treated as an AND of its children. OR is not told apart.
+        /// non-leaf is treated as an AND of its children. OR is not told apart. Returns the index
+        /// for the next condition.
         /// </summary>
-        private void ExtractJoinExpression(BinaryExpression searchCondition,
+        private int ExtractJoinExpression(BinaryExpression searchCondition,
             string rhsTableName, ref StringBuilder lhsExp, ref StringBuilder rhsExp, int conditionIndex = 0)
         {
             if (_utils.IsExpressionCondition(searchCondition))
@@ -264,7 +266,7 @@ namespace SQLite2CELib
                 // type, as LINQ requires: outer keys on the left, inner keys on the right.
                 // Example: "a.Id = b.AId" joining b keeps eacha.Id left, and "b.AId = a.Id" is
                 // swapped into the same order.
-                if (orderKeyExpResult.ToString().Contains("each"+rhsTableName))
+                if (orderKeyExpResult.ToString().StartsWith("each" + rhsTableName + ".", StringComparison.Ordinal))
                 {
                     object temp = orderKeyExpResult;
                     orderKeyExpResult = rhsExpResult;
@@ -273,21 +275,23 @@ namespace SQLite2CELib
 
                 lhsExp.AppendFormat(_linqQueryInnerJoinCondition, conditionIndex, orderKeyExpResult);
                 rhsExp.AppendFormat(_linqQueryInnerJoinCondition, conditionIndex, rhsExpResult);
+                return conditionIndex + 1;
             }
 
             else
             {
                 if (searchCondition.FirstExpression is BinaryExpression)
                 {
-                    ExtractJoinExpression(searchCondition.FirstExpression as BinaryExpression, rhsTableName, ref lhsExp, ref rhsExp,
-                        conditionIndex++);
+                    conditionIndex = ExtractJoinExpression(searchCondition.FirstExpression as BinaryExpression, rhsTableName, ref lhsExp, ref rhsExp,
+                        conditionIndex);
                 }
                 if (searchCondition.SecondExpression is BinaryExpression)
                 {
-                    ExtractJoinExpression(searchCondition.SecondExpression as BinaryExpression, rhsTableName, ref lhsExp, ref rhsExp,
-                        conditionIndex++);
+                    conditionIndex = ExtractJoinExpression(searchCondition.SecondExpression as BinaryExpression, rhsTableName, ref lhsExp, ref rhsExp,
+                        conditionIndex);
                 }
             }
+            return conditionIndex;
         }
 
         private void UpdateLeftJoinEntityNameMapping(string entityName, string leftJoinedEntityName)

@@ -40,8 +40,8 @@ namespace SQLite2CELib
                 case BinaryExpressionType.Multiply:
                     return "*";
                 case BinaryExpressionType.NotEqualToBrackets:
-                    return "!=";
                 case BinaryExpressionType.NotEqualToExclamation:
+                    return "!=";
                 case BinaryExpressionType.NotGreaterThan:
                 case BinaryExpressionType.NotLessThan:
                     return "NOT SUPPORTED";

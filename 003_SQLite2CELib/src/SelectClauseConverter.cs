@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Schema.ScriptDom.Sql;
 using System.Globalization;
 
@@ -296,7 +297,7 @@ namespace SQLite2CELib
         /// <summary>
         /// Rewrites "eachX" references into "p.eachX" so they bind to the aggregate's lambda
         /// parameter. Each key is replaced only once, because a second pass would produce
-        /// "p.p.eachX".
+        /// "p.p.eachX", and only as a whole name, so "eachX" is not found inside "eachXY".
         /// </summary>
         private string AppendLambdaExpressionVarToColumns(StringBuilder expression, List<KeyValuePair<string, PropertyDetails>> columnsInQuery)
         {
@@ -313,7 +314,7 @@ namespace SQLite2CELib
             {
                 if (!columnsUpdated.Contains(eachColumn.Key))
                 {
-                    stringifiedExpression = stringifiedExpression.Replace("each" + eachColumn.Key, "p.each" + eachColumn.Key);
+                    stringifiedExpression = Regex.Replace(stringifiedExpression, @"\beach" + eachColumn.Key + @"\b", "p.each" + eachColumn.Key);
                     columnsUpdated.Add(eachColumn.Key);
                 }
             }

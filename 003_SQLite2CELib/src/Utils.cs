@@ -71,10 +71,10 @@ namespace SQLite2CELib
                 // Ambiguous names bind by join order.
                 matchingClassNameAndTypeInfo = GetFirstMatchingTableName(_tablesInQuery, classNameAndTypeInfo, null);
 
-                if (classNameAndTypeInfo == null || classNameAndTypeInfo.Count == 0)
+                if (matchingClassNameAndTypeInfo.Value == null)
                 {
-                    // A name that is not a known column passes through unchanged, for example an
-                    // alias or expression name.
+                    // A name that is not a column of the query's tables passes through unchanged,
+                    // for example an alias or expression name.
                     return column.Identifiers[0].Value;
                 }
 
@@ -127,9 +127,8 @@ namespace SQLite2CELib
             }
             else if (dotNetTypeForLiteralValue == typeof(string))
             {
-                // The value is wrapped in quotes with no escaping, so an embedded quote or
-                // backslash produces invalid or different C# text.
-                return "\"" + literal.Value.ToString() + "\"";
+                // Backslashes and quotes are escaped, so the C# string holds the SQL value.
+                return "\"" + literal.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             }
             else if (dotNetTypeForLiteralValue == typeof(DateTime) || dotNetTypeForLiteralValue == typeof(DateTime?))
             {
@@ -141,7 +140,7 @@ namespace SQLite2CELib
             switch (literal.LiteralType)
             {
                 case LiteralType.String:
-                    return  "\"" + literal.Value + "\"" ;
+                    return  "\"" + literal.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" ;
             }
             // Numeric and other literals are emitted as their raw SQL text.
             return literal.Value;

@@ -30,6 +30,7 @@ namespace SQLite2CELib
         /// &amp;&amp; x &lt;= 5".
         /// </summary>
         private string _linqBetweenQuery = "{0} >= {1} && {0} <= {2}";
+        private string _linqNotBetweenQuery = "!({0} >= {1} && {0} <= {2})";
         /// <summary>
         /// object.Equals compiles for value-typed and reference-typed properties alike, so the null
         /// test needs no knowledge of the column type.
@@ -235,8 +236,8 @@ namespace SQLite2CELib
 
         /// <summary>
         /// Handles BETWEEN: the tested value and both bounds are rendered into separate builders
-        /// and then combined. A DATETIME(...) bound becomes DateTime.Parse of its first argument;
-        /// any other function call leaves that bound empty.
+        /// and then combined, negated for NOT BETWEEN. A DATETIME(...) bound becomes DateTime.Parse
+        /// of its first argument; any other function call leaves that bound empty.
         /// </summary>
         private void ProcessTernaryExpression(TernaryExpression ternaryExpression, ref StringBuilder whereClause)
         {
@@ -284,7 +285,8 @@ namespace SQLite2CELib
                 ExtractWhereClause(ternaryExpression.ThirdExpression, ref secondExpression, ref propInfo);
             }
 
-            whereClause.AppendFormat(_linqBetweenQuery, rootExpression, firstExpression, secondExpression);
+            whereClause.AppendFormat(ternaryExpression.TernaryExpressionType == TernaryExpressionType.NotBetween ? _linqNotBetweenQuery : _linqBetweenQuery,
+                rootExpression, firstExpression, secondExpression);
         }
 
         /// <summary>

@@ -169,7 +169,10 @@ namespace Microsoft.Data.Schema.ScriptDom.Sql
         public Expression FirstExpression { get; set; }
         public Expression SecondExpression { get; set; }
         public Expression ThirdExpression { get; set; }
+        public TernaryExpressionType TernaryExpressionType { get; set; }
     }
+
+    public enum TernaryExpressionType { Between, NotBetween }
 
     public class FunctionCall : Expression
     {

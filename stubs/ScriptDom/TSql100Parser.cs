@@ -134,6 +134,8 @@ namespace Microsoft.Data.Schema.ScriptDom.Sql
                         SearchCondition = Expr(join.SearchCondition),
                         QualifiedJoinType = (QualifiedJoinType)Enum.Parse(typeof(QualifiedJoinType), join.QualifiedJoinType.ToString())
                     };
+                case N.JoinParenthesisTableReference parenthesis:
+                    return Table(parenthesis.Join);
                 default:
                     return null;
             }
@@ -160,10 +162,9 @@ namespace Microsoft.Data.Schema.ScriptDom.Sql
                 case N.UnaryExpression unary:
                     return new UnaryExpression { Expression = Expr(unary.Expression), UnaryExpressionType = (UnaryExpressionType)Enum.Parse(typeof(UnaryExpressionType), unary.UnaryExpressionType.ToString()) };
                 case N.BooleanTernaryExpression ternary:
-                    var between = new TernaryExpression { FirstExpression = Expr(ternary.FirstExpression), SecondExpression = Expr(ternary.SecondExpression), ThirdExpression = Expr(ternary.ThirdExpression) };
-                    // NOT BETWEEN is a negated BETWEEN, not a BETWEEN.
-                    return ternary.TernaryExpressionType == N.BooleanTernaryExpressionType.Between ? (Expression)between
-                        : new UnaryExpression { Expression = between, UnaryExpressionType = UnaryExpressionType.Not };
+                    TernaryExpressionType ternaryType;
+                    Enum.TryParse(ternary.TernaryExpressionType.ToString(), out ternaryType);
+                    return new TernaryExpression { FirstExpression = Expr(ternary.FirstExpression), SecondExpression = Expr(ternary.SecondExpression), ThirdExpression = Expr(ternary.ThirdExpression), TernaryExpressionType = ternaryType };
                 case N.InPredicate inPredicate:
                     return new InPredicate { Expression = Expr(inPredicate.Expression), Subquery = (Subquery)Expr(inPredicate.Subquery), NotDefined = inPredicate.NotDefined };
                 case N.ScalarSubquery subquery:

@@ -19,7 +19,9 @@ namespace SQLite2CE.Tests
         {
             string folder = TestDatabase.NewFolder();
             var converter = new Converter();
-            converter.Init(isVerbose: false, overwriteOutput: true, inPath: TestDatabase.Create(folder, TestDatabase.Shop),
+                        // One class name starting with another's tells a name from its prefix.
+            string input = TestDatabase.Create(folder, TestDatabase.Shop + "CREATE TABLE OrdersArchive (Id INTEGER PRIMARY KEY, OrderId integer NOT NULL, Total real);");
+            converter.Init(isVerbose: false, overwriteOutput: true, inPath: input,
                 outPath: Path.Combine(folder, "shop.sdf"), reportPath: Path.Combine(folder, "report.txt"), settingsPath: string.Empty,
                 skipViews: true, skipTriggers: true, skipData: false);
             converter.Convert();
@@ -74,6 +76,9 @@ namespace SQLite2CE.Tests
             Assert.Contains("where object.Equals(eachCustomers.City, null) == true || object.Equals(eachCustomers.Joined, null) == false select",
                 Flat(Convert("SELECT Name FROM Customers WHERE City IS NULL OR Joined IS NOT NULL")));
             Assert.Contains("where eachCustomers.Vip == true select", Flat(Convert("SELECT Name FROM Customers WHERE Vip = 1")));
+            Assert.Contains("where eachCustomers.City != \"Rome\" select", Flat(Convert("SELECT Name FROM Customers WHERE City != 'Rome'")));
+            Assert.Contains("where !(eachOrders.Total >= 5 && eachOrders.Total <= 50) select", Flat(Convert("SELECT Id FROM Orders WHERE Total NOT BETWEEN 5 AND 50")));
+            Assert.Contains("where eachCustomers.Name == \"say \\\"hi\\\" C:\\\\x\" select", Flat(Convert("SELECT Id FROM Customers WHERE Name = 'say \"hi\" C:\\x'")));
         }
 
         [Fact]
@@ -83,6 +88,12 @@ namespace SQLite2CE.Tests
                 Flat(Convert("SELECT c.Name, o.Total FROM Customers c INNER JOIN Orders o ON o.CustomerId = c.Id")));
             Assert.Equal("from eachCustomers in context.Customers join eachOrders in context.Orders on new { Condition0 = eachCustomers.Id } equals new { Condition0 = eachOrders.CustomerId } into leftJoinOrdersResults from eachleftJoinOrdersResults in leftJoinOrdersResults.DefaultIfEmpty() select new { Name = eachCustomers.Name, Total = eachleftJoinOrdersResults.Total}",
                 Flat(Convert("SELECT c.Name, o.Total FROM Customers c LEFT JOIN Orders o ON c.Id = o.CustomerId")));
+            Assert.Contains("join eachOrders in context.Orders on new { Condition0 = eachOrdersArchive.OrderId } equals new { Condition0 = eachOrders.Id }",
+                Flat(Convert("SELECT a.Total FROM OrdersArchive a INNER JOIN Orders o ON a.OrderId = o.Id")));
+            Assert.Contains("on new { Condition0 = eachOrders.Id,Condition1 = eachOrders.Id,Condition2 = eachOrders.Total.Value } equals new { Condition0 = eachOrdersArchive.OrderId,Condition1 = eachOrdersArchive.Id,Condition2 = eachOrdersArchive.Total.Value }",
+                Flat(Convert("SELECT o.Id FROM Orders o INNER JOIN OrdersArchive a ON o.Id = a.OrderId AND o.Id = a.Id AND o.Total = a.Total")));
+            Assert.Equal("from eachCustomers in context.Customers join eachOrders in context.Orders on new { Condition0 = eachCustomers.Id } equals new { Condition0 = eachOrders.CustomerId } join eachOrdersArchive in context.OrdersArchive on new { Condition0 = eachOrders.Id } equals new { Condition0 = eachOrdersArchive.OrderId } select new { Name = eachCustomers.Name}",
+                Flat(Convert("SELECT c.Name FROM Customers c INNER JOIN (Orders o INNER JOIN OrdersArchive a ON o.Id = a.OrderId) ON c.Id = o.CustomerId")));
         }
 
         [Fact]
@@ -92,13 +103,17 @@ namespace SQLite2CE.Tests
                 Flat(Convert("SELECT City, COUNT(*) FROM Customers GROUP BY City")));
             Assert.EndsWith("group new { eachCustomers,eachOrders } by new { eachCustomers.Name } into grouping select new {GroupingKeyName = grouping.Key.Name,Sum_ComputedColumn0 = grouping.Sum(p => p.eachOrders.Total),Min_ComputedColumn1 = grouping.Min(p => p.eachOrders.Total),Max_ComputedColumn2 = grouping.Max(p => p.eachOrders.Total),Average_ComputedColumn3 = grouping.Average(p => p.eachOrders.Total)}",
                 Flat(Convert("SELECT c.Name, SUM(o.Total), MIN(o.Total), MAX(o.Total), AVG(o.Total) FROM Customers c INNER JOIN Orders o ON c.Id = o.CustomerId GROUP BY c.Name")));
+            Assert.Contains("grouping.Sum(p => p.eachOrders.Total + p.eachOrdersArchive.Total)",
+                Flat(Convert("SELECT o.Id, SUM(o.Total + a.Total) FROM Orders o INNER JOIN OrdersArchive a ON o.Id = a.OrderId GROUP BY o.Id")));
         }
 
         [Fact]
         public void OrderByAndDistinct()
         {
-            Assert.Equal("from eachCustomers in context.Customers orderby eachCustomers.Name descending orderby eachCustomers.City ascending select new { Name = eachCustomers.Name}",
+            Assert.Equal("from eachCustomers in context.Customers orderby eachCustomers.Name descending, eachCustomers.City ascending select new { Name = eachCustomers.Name}",
                 Flat(Convert("SELECT Name FROM Customers ORDER BY Name DESC, City")));
+            // A name that is no column of the query's tables passes through.
+            Assert.Contains("orderby Placed ascending select", Flat(Convert("SELECT Name FROM Customers ORDER BY Placed")));
             Assert.Equal("(from eachCustomers in context.Customers select new { City = eachCustomers.City}).Distinct()",
                 Flat(Convert("SELECT DISTINCT City FROM Customers")));
         }
@@ -113,6 +128,14 @@ namespace SQLite2CE.Tests
                 Flat(Convert("SELECT Name FROM Customers UNION ALL SELECT City FROM Customers ORDER BY Name DESC")));
             Assert.Equal(names + ".Except " + cities, Flat(Convert("SELECT Name FROM Customers EXCEPT SELECT City FROM Customers")));
             Assert.Equal(names + ".Intersect " + cities, Flat(Convert("SELECT Name FROM Customers INTERSECT SELECT City FROM Customers")));
+            Assert.Equal("(" + names + ".Union " + cities + ").Union (from eachOrders in context.Orders select new { Name = eachOrders.Id})",
+                Flat(Convert("SELECT Name FROM Customers UNION SELECT City FROM Customers UNION SELECT Id FROM Orders")));
+            Assert.Equal("((from eachCustomers in context.Customers where eachCustomers.Id == 1 select new { Name = eachCustomers.Name}).Distinct()).Union " + cities,
+                Flat(Convert("SELECT DISTINCT Name FROM Customers WHERE Id = 1 UNION SELECT City FROM Customers")));
+            Assert.EndsWith(".Union (from eachOrders in context.Orders select new { Total = eachOrders.Total})",
+                Flat(Convert("SELECT o.Total FROM Customers c LEFT JOIN Orders o ON c.Id = o.CustomerId UNION SELECT o.Total FROM Orders o")));
+            Assert.Equal("((from eachOrders in context.Orders select new { CustomerId = eachOrders.CustomerId, Id = eachOrders.Id}).Union (from eachOrders in context.Orders select new { CustomerId = eachOrders.Id, Id = eachOrders.CustomerId})).OrderBy(p => p.CustomerId).ThenByDescending(p => p.Id)",
+                Flat(Convert("SELECT CustomerId, Id FROM Orders UNION SELECT Id, CustomerId FROM Orders ORDER BY CustomerId, Id DESC")));
         }
 
         [Fact]
