@@ -24,7 +24,8 @@ namespace SQLite2CELib
             ManageFolderWithAssemblies();
             var assemblyLocation = GenerateAssemblyFromSqlMetalClasses(inputs);
 
-            if (inputs.Views != null)
+            // Entity classes that did not compile leave no view to convert.
+            if (inputs.Views != null && assemblyLocation != null)
             {
                 foreach (var currentView in inputs.Views)
                 {
@@ -74,6 +75,15 @@ namespace SQLite2CELib
             var sr = new StringReader(currentView.ViewQuery);
             var parseReturn = parser.Parse(sr, out parseErrors);
             var scriptObj = parseReturn as TSqlScript;
+            if (scriptObj == null || parseErrors.Count > 0)
+            {
+                Console.WriteLine("Could not parse view - " + currentView.ViewName);
+                foreach (var error in parseErrors)
+                {
+                    Console.WriteLine("Errors were - " + error.Message);
+                }
+                return null;
+            }
 
             foreach (TSqlBatch batch in scriptObj.Batches)
             {
@@ -106,7 +116,7 @@ namespace SQLite2CELib
 
         /// <summary>
         /// Compiles the entity class source into a DLL with a new GUID name in the temp folder and
-        /// returns that path.
+        /// returns that path, or null, with the compiler's errors on the console, when it fails.
         /// </summary>
         private string GenerateAssemblyFromSqlMetalClasses(ViewCodeGenCtrlInput inputs)
         {
@@ -125,8 +135,12 @@ namespace SQLite2CELib
             compileParams.GenerateInMemory = false;
             compileParams.OutputAssembly = Path.Combine(Path.GetTempPath(), _folderLocForAssemblies, Guid.NewGuid().ToString() + ".dll");
 
-            csProvider.CompileAssemblyFromFile(compileParams, inputs.LocationOfSqlMetalClasses);
-            return compileParams.OutputAssembly;
+            var results = csProvider.CompileAssemblyFromFile(compileParams, inputs.LocationOfSqlMetalClasses);
+            foreach (var error in results.Errors.Cast<CompilerError>().Where(eachError => !eachError.IsWarning))
+            {
+                Console.WriteLine("Could not compile entity classes - " + error);
+            }
+            return results.Errors.HasErrors ? null : compileParams.OutputAssembly;
         }
 
         private TableSchemaHelper GetTableSchemaHelperInst(string locationOfAssembly)

@@ -83,11 +83,14 @@ namespace SQLite2CE.Tests
             string folder = TestDatabase.NewFolder();
             string input = TestDatabase.Create(folder, TestDatabase.Shop + @"
 CREATE VIEW BigOrders AS SELECT o.Id, c.Name, o.Total FROM Orders o INNER JOIN Customers c ON o.CustomerId = c.Id WHERE o.Total > 10;
-CREATE VIEW CityTotals AS SELECT c.City, SUM(o.Total) FROM Customers c INNER JOIN Orders o ON c.Id = o.CustomerId GROUP BY c.City;");
+CREATE VIEW CityTotals AS SELECT c.City, SUM(o.Total) FROM Customers c INNER JOIN Orders o ON c.Id = o.CustomerId GROUP BY c.City;
+CREATE VIEW FirstName AS SELECT Name FROM Customers ORDER BY Name LIMIT 1;");
 
             Convert(input, Path.Combine(folder, "shop.sdf"));
 
             Assert.Contains("View CityTotals written to", File.ReadAllText(Path.Combine(folder, "report.txt")));
+            // LIMIT is no T-SQL: a class without it would return every row.
+            Assert.Contains("View FirstName not converted", File.ReadAllText(Path.Combine(folder, "report.txt")));
             Assert.Contains("IEnumerable<BigOrders> GetResults(shop context)", File.ReadAllText(Path.Combine(folder, "BigOrders.cs")));
             TestDatabase.Compile(Path.Combine(folder, "views.dll"),
                 Path.Combine(folder, "shop.cs"), Path.Combine(folder, "BigOrders.cs"), Path.Combine(folder, "CityTotals.cs"));
@@ -97,6 +100,12 @@ CREATE VIEW CityTotals AS SELECT c.City, SUM(o.Total) FROM Customers c INNER JOI
             var files = Array.ConvertAll(Directory.GetFiles(skipped), Path.GetFileName);
             Array.Sort(files);
             Assert.Equal(new[] { "report.txt", "shop.cs", "shop.sdf" }, files);
+
+            // A member named as its class does not compile: no view converts, and the run ends with its report.
+            string noClasses = TestDatabase.NewFolder();
+            Convert(TestDatabase.Create(noClasses, TestDatabase.Shop + "CREATE TABLE Tag (Id INTEGER PRIMARY KEY, Tag text); CREATE VIEW Names AS SELECT Name FROM Customers;"),
+                Path.Combine(noClasses, "shop.sdf"));
+            Assert.Contains("View Names not converted", File.ReadAllText(Path.Combine(noClasses, "report.txt")));
         }
     }
 }
