@@ -90,14 +90,21 @@ namespace SQLite2CELib
 
             if (string.IsNullOrEmpty(e.Data)) return;
 
-            _sbReport.AppendLine("SqlMetal output: " + e.Data);
+            // Output and error lines arrive on separate threads.
+            lock (_sbReport)
+            {
+                _sbReport.AppendLine("SqlMetal output: " + e.Data);
+            }
         }
 
         private void cmd_Error(object sender, DataReceivedEventArgs e)
         {
             if (string.IsNullOrEmpty(e.Data)) return;
 
-            _sbReport.AppendLine("SqlMetal error: " + e.Data);
+            lock (_sbReport)
+            {
+                _sbReport.AppendLine("SqlMetal error: " + e.Data);
+            }
         }
 
         private string ExtractCeDbFileName(string ceDbPath)
