@@ -45,6 +45,11 @@ namespace SQLite2CEUI
         {
             try
             {
+                // A run still in progress keeps its files and its worker.
+                if (SQLiteDbConverter.IsBusy)
+                {
+                    return;
+                }
                 lblStatus.Text = string.Empty;
                 // Cleared first so Convert stays refused until the new worker run sets a fresh
                 // assembly path.
@@ -60,8 +65,9 @@ namespace SQLite2CEUI
                 // UnauthorizedAccessException are left in place.
                 this.DeleteAllFilesInDir(this.FileStorageLoc);
 
-                //Call the BG worker here to generate the SQL metal classes
-                SQLiteDbConverter.RunWorkerAsync();                
+                //Call the BG worker here to generate the SQL metal classes; it is handed the path, since
+                //it may not read the text box from its own thread.
+                SQLiteDbConverter.RunWorkerAsync(txtSQLiteFilePath.Text);
                 
             }
             catch (Exception ex)
@@ -111,7 +117,7 @@ namespace SQLite2CEUI
         /// <summary>
         /// Compiles the generated data classes into a uniquely named DLL in the temp folder and
         /// returns its path. A new GUID name avoids clashing with an assembly that is still held
-        /// open from an earlier run.
+        /// open from an earlier run. Compile errors are thrown.
         /// </summary>
         private string GenerateAssemblyFromSqlMetalClasses(string sqlMetalClassLocation)
         {
@@ -126,9 +132,11 @@ namespace SQLite2CEUI
             createCompilerParameters.GenerateInMemory = false;
             string asmFileName = Guid.NewGuid().ToString() + ".dll";
             createCompilerParameters.OutputAssembly = Path.Combine(this.FileStorageLoc, asmFileName);
-            // The compile results are not inspected. The returned path is the intended output file
-            // even when compilation fails and no assembly is written there.
             CompilerResults results = provider.CompileAssemblyFromFile(createCompilerParameters, sqlMetalClassLocation);
+            if (results.Errors.HasErrors)
+            {
+                throw new InvalidOperationException(string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>().Where(error => !error.IsWarning)));
+            }
             return createCompilerParameters.OutputAssembly;
         }
 
@@ -148,12 +156,17 @@ namespace SQLite2CEUI
                 txtLINQQuery.Text = string.Empty;
                 IList<Microsoft.Data.Schema.ScriptDom.ParseError> errs;
                 var frag = parser.Parse(new StringReader(txtSqlQuery.Text), out errs);
+                if (errs.Count > 0)
+                {
+                    txtLINQQuery.Text = @"Error in converting SQL Query. Details are - " + errs[0].Message;
+                    return;
+                }
 
                 var helper = new TableSchemaHelper();
                 helper.Initialize(_assemblyLoc);
                 
-                // Parse errors in errs are not checked. If the result is not a TSqlScript,
-                // fragment is null and the loop throws into the catch below.
+                // Parse errors are shown above. If the result is not a TSqlScript, fragment is null
+                // and the loop throws into the catch below.
                 TSqlScript fragment = frag as TSqlScript;
                 foreach (TSqlBatch batch in fragment.Batches)
                 {
@@ -195,7 +208,8 @@ namespace SQLite2CEUI
                 // The .sdf and the generated .cs share this base name. The .cs path below must
                 // match the file Convert writes into FileStorageLoc, or the compile step finds
                 // nothing.
-                string filenameToUse = Path.GetFileNameWithoutExtension(txtSQLiteFilePath.Text);                
+                string liteDbPath = (string)e.Argument;
+                string filenameToUse = Path.GetFileNameWithoutExtension(liteDbPath);
                 string sdfLocation = System.IO.Path.Combine(this.FileStorageLoc, filenameToUse + ".sdf");
 
                 Converter converter = new Converter();
@@ -204,7 +218,7 @@ namespace SQLite2CEUI
                 converter.Init(
                     isVerbose: false,
                     skipViews: true,
-                    inPath: txtSQLiteFilePath.Text, 
+                    inPath: liteDbPath,
                     outPath: sdfLocation,
                     reportPath: string.Empty,
                     settingsPath: string.Empty,
