@@ -12,8 +12,8 @@ namespace SQLite2CECmd
     private StringDictionary _argValues;
 
     /// <summary>
-    /// Splits each token on a leading "-", "--" or "/" and on "=" or ":". There are at most three
-    /// parts, so "-i=c:\x" gives "", "i" and "c:\x".
+    /// Splits each token that starts with "-", "--" or "/" on that start and on "=" or ":". There
+    /// are at most three parts, so "-i=c:\x" gives "", "i" and "c:\x".
     /// </summary>
     public Arguments(string[] args)
     {
@@ -30,8 +30,11 @@ namespace SQLite2CECmd
       string[] argValues = null;
       foreach (string arg in args)
       {
-        // Look for new arguments (-param)
+        // Look for new arguments (-param); a token without a leading "-", "--" or "/" is a value
+        // as a whole, so "c:\x" after "-i" is not split at its colon.
         argValues = splitter.Split(arg, 3);
+        if (argValues[0].Length > 0)
+          argValues = new[] { arg };
         // One part is a value for the pending name. Two parts are a name whose value may follow.
         // Three parts are a name and its value.
         switch (argValues.Length)
