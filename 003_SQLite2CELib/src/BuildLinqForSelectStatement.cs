@@ -118,7 +118,6 @@ namespace SQLite2CELib
                 return;
             }
             WrapQueryInsideBracket(ref linqQuery);
-            bool isFirstColumn = true;
             foreach (ExpressionWithSortOrder orderElement in orderByClause.OrderByElements)
             {
                 Column column = orderElement.Expression as Column;
@@ -127,14 +126,13 @@ namespace SQLite2CELib
                     throw new NotSupportedException("Order by clause has some unsupported tsql syntax.");
                 }
                 string columnName = column.Identifiers[column.Identifiers.Count - 1].Value;
+                bool isFirstColumn = orderElement == orderByClause.OrderByElements[0];
                 if (orderElement.SortOrder == SortOrder.Descending)
                 {
                     linqQuery.AppendFormat(isFirstColumn ? _linqQueryOrderByDescLambda : _linqQueryThenByDescLambda, columnName);
-                    isFirstColumn = false;
                     continue;
                 }
                 linqQuery.AppendFormat(isFirstColumn ? _linqQueryOrderByAscLambda : _linqQueryThenByAscLambda, columnName);
-                isFirstColumn = false;
             }
         }
 

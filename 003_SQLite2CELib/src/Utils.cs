@@ -127,8 +127,7 @@ namespace SQLite2CELib
             }
             else if (dotNetTypeForLiteralValue == typeof(string))
             {
-                // Backslashes and quotes are escaped, so the C# string holds the SQL value.
-                return "\"" + literal.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+                return ToCSharpString(literal.Value);
             }
             else if (dotNetTypeForLiteralValue == typeof(DateTime) || dotNetTypeForLiteralValue == typeof(DateTime?))
             {
@@ -140,10 +139,18 @@ namespace SQLite2CELib
             switch (literal.LiteralType)
             {
                 case LiteralType.String:
-                    return  "\"" + literal.Value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"" ;
+                    return ToCSharpString(literal.Value);
             }
             // Numeric and other literals are emitted as their raw SQL text.
             return literal.Value;
+        }
+
+        /// <summary>
+        /// Backslashes and quotes are escaped, so the C# string holds the SQL value.
+        /// </summary>
+        private static string ToCSharpString(string value)
+        {
+            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
         public void EnsureLhsExpIsColumn(Expression firstExp, Expression secondExp, out Expression lhsExp, out Expression rhsExp)
