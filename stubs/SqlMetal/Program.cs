@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
 namespace SqlMetal
@@ -22,7 +23,12 @@ namespace SqlMetal
                 return 1;
             }
 
-            string contextName = Path.GetFileNameWithoutExtension(sdfPath);
+            // The class takes the file's name, made a C# name: "my-shop" becomes "my_shop", "2024" "_2024".
+            string contextName = Regex.Replace(Path.GetFileNameWithoutExtension(sdfPath), @"\W", "_");
+            if (char.IsDigit(contextName[0]))
+            {
+                contextName = "_" + contextName;
+            }
             var context = new StringBuilder();
             var entities = new StringBuilder();
             context.AppendLine("public partial class " + contextName + " : DataContext");
