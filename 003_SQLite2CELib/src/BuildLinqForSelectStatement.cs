@@ -293,7 +293,7 @@ namespace SQLite2CELib
                 column = utils.ExtractValueFromExpression(orderExpression.Expression, out fieldInfo, null, false).ToString();
                 orderType = OperatorMappings.GetMapping(orderExpression.SortOrder);
                 // Further columns are further keys of one orderby, so the first stays the primary sort.
-                linqOrderByClause.AppendFormat(linqOrderByClause.Length == 0 ? _linqQueryOrderClause : _linqQueryThenOrderClause, column, orderType);
+                linqOrderByClause.AppendFormat(orderExpression == orderList[0] ? _linqQueryOrderClause : _linqQueryThenOrderClause, column, orderType);
             }
             linqOrderByClause.Append(Environment.NewLine);
         }
