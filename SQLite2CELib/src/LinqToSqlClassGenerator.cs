@@ -144,7 +144,7 @@ namespace SQLite2CELib
 
         private string CreateFileWithCommentedCtor(string actualCodeFilePath, List<string> ctorSignatures)
         {
-            var addLineComment = true;
+            var outsideIncompatibleCtor = true;
             var tmpFileNameWithExtn = Guid.NewGuid() + ".cs";
             var modifiedCodeFilePath = Path.Combine(Path.GetTempPath(), tmpFileNameWithExtn);
 
@@ -168,10 +168,10 @@ namespace SQLite2CELib
                                 // "}".
                                 if (IsMatch(readLine, ctorSignatures))
                                 {
-                                    addLineComment = false;
+                                    outsideIncompatibleCtor = false;
                                 }
 
-                                if (!addLineComment)
+                                if (!outsideIncompatibleCtor)
                                 {
                                     sw.WriteLine("//" + readLine);
                                 }
@@ -182,7 +182,7 @@ namespace SQLite2CELib
 
                                 if (readLine.Contains("}"))
                                 {
-                                    addLineComment = true;
+                                    outsideIncompatibleCtor = true;
                                 }
                             }
                         }
@@ -193,11 +193,11 @@ namespace SQLite2CELib
             }
         }
 
-        private bool IsMatch(string signatureToMatch, List<string> ctorSignatures)
+        private bool IsMatch(string codeLine, List<string> ctorSignatures)
         {
             // The whole line is compared case-insensitively as a substring, so indentation and any
             // trailing text still match.
-            int matchingCtorsCount = ctorSignatures.Where(eachSignature => signatureToMatch.ToLowerInvariant().IndexOf(eachSignature.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase) != -1).Count();
+            int matchingCtorsCount = ctorSignatures.Where(eachSignature => codeLine.ToLowerInvariant().IndexOf(eachSignature.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase) != -1).Count();
             return matchingCtorsCount > 0;
         }
 
