@@ -42,7 +42,7 @@ namespace SQLite2CELib
 
         private void GenerateClassFile(string assemblyLocation, ViewCodeGenCtrlInput inputs, ViewInfo currentView, GeneratedLinqInfo sqlToLinqConverterOutput)
         {
-            var viwCodeGeneratorInputs = new ViewCodeGeneratorInputs
+            var viewCodeGeneratorInputs = new ViewCodeGeneratorInputs
             {
                 ClassLocation = inputs.DirectoryForViewCsFile,
                 LinqQuery = sqlToLinqConverterOutput,
@@ -51,7 +51,7 @@ namespace SQLite2CELib
             };
 
             var viewCodeGenerator = new ViewCodeGenerator();
-            viewCodeGenerator.GenerateClass(viwCodeGeneratorInputs);
+            viewCodeGenerator.GenerateClass(viewCodeGeneratorInputs);
         }
 
         /// <summary>
@@ -68,10 +68,10 @@ namespace SQLite2CELib
 
             var schemaHelper = GetTableSchemaHelperInst(assemblyLocation);
             IList<ParseError> parseErrors = null;
-            var parserSql = false;
+            var initialQuotedIdentifiers = false;
 
             // The argument sets the parser's initial QUOTED_IDENTIFIER option.
-            var parser = new Microsoft.Data.Schema.ScriptDom.Sql.TSql100Parser(parserSql);
+            var parser = new Microsoft.Data.Schema.ScriptDom.Sql.TSql100Parser(initialQuotedIdentifiers);
             var sr = new StringReader(currentView.ViewQuery);
             var parseReturn = parser.Parse(sr, out parseErrors);
             var scriptObj = parseReturn as TSqlScript;
@@ -145,9 +145,9 @@ namespace SQLite2CELib
 
         private TableSchemaHelper GetTableSchemaHelperInst(string locationOfAssembly)
         {
-            var notepadQueryConvertHelper = new TableSchemaHelper();
-            notepadQueryConvertHelper.Initialize(locationOfAssembly);
-            return notepadQueryConvertHelper;
+            var schemaHelper = new TableSchemaHelper();
+            schemaHelper.Initialize(locationOfAssembly);
+            return schemaHelper;
         }
 
         /// <summary>
@@ -156,13 +156,13 @@ namespace SQLite2CELib
         /// </summary>
         private void ManageFolderWithAssemblies()
         {
-            string doesFolderExist = Path.Combine(Path.GetTempPath(), _folderLocForAssemblies);
-            if (!Directory.Exists(doesFolderExist))
+            string folderWithAssemblies = Path.Combine(Path.GetTempPath(), _folderLocForAssemblies);
+            if (!Directory.Exists(folderWithAssemblies))
             {
-                Directory.CreateDirectory(doesFolderExist);
+                Directory.CreateDirectory(folderWithAssemblies);
             }
 
-            DeleteAllFilesInDir(doesFolderExist);
+            DeleteAllFilesInDir(folderWithAssemblies);
         }
 
         private void DeleteAllFilesInDir(string dirLocation)
