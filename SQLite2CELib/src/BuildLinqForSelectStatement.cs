@@ -71,12 +71,12 @@ namespace SQLite2CELib
                 }
                 if (selectStatementDom.QueryExpression is BinaryQueryExpression)
                 {
-                    Dictionary<string, PropertyDetails> dummy = new Dictionary<string, PropertyDetails>();
+                    Dictionary<string, PropertyDetails> firstQueryFieldNameAndTypeInfo = new Dictionary<string, PropertyDetails>();
                     // Column names for a compound query come from its first select; the dictionary
                     // collects them during recursion.
-                    linq = ProcessBinaryQuerySpecs((BinaryQueryExpression)selectStatementDom.QueryExpression, ref dummy);
+                    linq = ProcessBinaryQuerySpecs((BinaryQueryExpression)selectStatementDom.QueryExpression, ref firstQueryFieldNameAndTypeInfo);
 
-                    _fieldNameAndTypeInfo = dummy;
+                    _fieldNameAndTypeInfo = firstQueryFieldNameAndTypeInfo;
                     ProcessOrderByClauseForBinarySelect(selectStatementDom.OrderByClause, ref linq);
                 }
 

@@ -259,21 +259,21 @@ namespace SQLite2CELib
                 KeyValuePair<string, PropertyDetails> lhsTypeInfo, rhsTypeInfo;
                 Expression lhsExpElement, rhsExpElement;
                 _utils.EnsureLhsExpIsColumn(searchCondition.FirstExpression, searchCondition.SecondExpression, out lhsExpElement, out rhsExpElement);
-                object orderKeyExpResult = _utils.ExtractValueFromExpression(lhsExpElement, out lhsTypeInfo, null, true);
+                object lhsExpResult = _utils.ExtractValueFromExpression(lhsExpElement, out lhsTypeInfo, null, true);
                 object rhsExpResult = _utils.ExtractValueFromExpression(rhsExpElement, out rhsTypeInfo, lhsTypeInfo.Value.TypeInfo, true);
                 
                 // Orders each key pair so the joined table's member lands on the right anonymous
                 // type, as LINQ requires: outer keys on the left, inner keys on the right.
                 // Example: "a.Id = b.AId" joining b keeps eacha.Id left, and "b.AId = a.Id" is
                 // swapped into the same order.
-                if (orderKeyExpResult.ToString().StartsWith("each" + rhsTableName + ".", StringComparison.Ordinal))
+                if (lhsExpResult.ToString().StartsWith("each" + rhsTableName + ".", StringComparison.Ordinal))
                 {
-                    object temp = orderKeyExpResult;
-                    orderKeyExpResult = rhsExpResult;
+                    object temp = lhsExpResult;
+                    lhsExpResult = rhsExpResult;
                     rhsExpResult = temp;
                 }
 
-                lhsExp.AppendFormat(_linqQueryInnerJoinCondition, conditionIndex, orderKeyExpResult);
+                lhsExp.AppendFormat(_linqQueryInnerJoinCondition, conditionIndex, lhsExpResult);
                 rhsExp.AppendFormat(_linqQueryInnerJoinCondition, conditionIndex, rhsExpResult);
                 return conditionIndex + 1;
             }
