@@ -252,11 +252,11 @@ namespace SQLite2CELib
                 Certainly only support for cases we need to handle right now
                 need to check if this needs to be extended to additional cases
                 */
-                var tempFunc = ternaryExpression.SecondExpression as FunctionCall;
-                if (tempFunc.FunctionName.Value.ToUpperInvariant() == "DATETIME")
+                var functionCall = ternaryExpression.SecondExpression as FunctionCall;
+                if (functionCall.FunctionName.Value.ToUpperInvariant() == "DATETIME")
                 {
                     firstExpression.Append("DateTime.Parse(");
-                    ExtractWhereClause(tempFunc.Parameters[0], ref firstExpression, ref propInfo);
+                    ExtractWhereClause(functionCall.Parameters[0], ref firstExpression, ref propInfo);
                     firstExpression.Append(")");
                 }
             }
@@ -272,15 +272,15 @@ namespace SQLite2CELib
                 Certainly only support for cases we need to handle right now
                 need to check if this needs to be extended to additional cases
                 */
-                var tempFunc = ternaryExpression.ThirdExpression as FunctionCall;
-                if (tempFunc.FunctionName.Value.ToUpperInvariant() == "DATETIME")
+                var functionCall = ternaryExpression.ThirdExpression as FunctionCall;
+                if (functionCall.FunctionName.Value.ToUpperInvariant() == "DATETIME")
                 {
                     secondExpression.Append("DateTime.Parse(");
-                    ExtractWhereClause(tempFunc.Parameters[0], ref secondExpression, ref propInfo);
+                    ExtractWhereClause(functionCall.Parameters[0], ref secondExpression, ref propInfo);
                     secondExpression.Append(")");
                 }
             }
-            else if (ternaryExpression.SecondExpression != null)
+            else if (ternaryExpression.ThirdExpression != null)
             {
                 ExtractWhereClause(ternaryExpression.ThirdExpression, ref secondExpression, ref propInfo);
             }
