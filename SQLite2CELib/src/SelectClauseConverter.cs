@@ -21,7 +21,7 @@ namespace SQLite2CELib
         private TableSchemaHelper _schemaHelper;
         private Utils _utils;
         private Dictionary<string, PropertyDetails> _fieldNameAndTypeInfo;
-        private int _computedColumCount;
+        private int _computedColumnCount;
         private int _literalColumnCount;
 
 
@@ -34,7 +34,7 @@ namespace SQLite2CELib
         #endregion
 
 
-        #region Cosntructors
+        #region Constructors
 
         public SelectClauseConverter(TableSchemaHelper schemaHelper, Utils utils)
         {
@@ -51,7 +51,7 @@ namespace SQLite2CELib
         /// projected, the length is zero and the Remove call throws. Keys added to the field map
         /// must be unique, because Dictionary.Add throws on a duplicate.
         /// </summary>
-        public StringBuilder Convert(IList<TSqlFragment> selectClauseFragements,
+        public StringBuilder Convert(IList<TSqlFragment> selectClauseFragments,
                                      bool hasGroupByClause,
                                      Dictionary<string, List<PropertyDetails>> groupingFieldsSpecs,
                                      List<string> tablesInQuery,
@@ -76,7 +76,7 @@ namespace SQLite2CELib
             Column column;
 
            
-            foreach (TSqlFragment eachSelectClauseFragment in selectClauseFragements)
+            foreach (TSqlFragment eachSelectClauseFragment in selectClauseFragments)
             {
                 if (!(eachSelectClauseFragment is SelectColumn)) continue;
                 
@@ -118,11 +118,11 @@ namespace SQLite2CELib
                     // null.
                     var firstItem = GetFirstValidItem(matchingClassNameAndTypeInfoList);
 
-                    linqExpForColumnsInSelect.AppendFormat(_linqComputedColumn, _computedColumCount, linqExpForCompColumn);
+                    linqExpForColumnsInSelect.AppendFormat(_linqComputedColumn, _computedColumnCount, linqExpForCompColumn);
                     // The counter is shared with the aggregate names, so "computedColumn0" and
                     // "Sum_ComputedColumn1" never reuse an index within one instance.
-                    _fieldNameAndTypeInfo.Add("computedColumn" + _computedColumCount.ToString(CultureInfo.InvariantCulture), firstItem.Value);
-                    _computedColumCount++;
+                    _fieldNameAndTypeInfo.Add("computedColumn" + _computedColumnCount.ToString(CultureInfo.InvariantCulture), firstItem.Value);
+                    _computedColumnCount++;
                 }
                 else if(selectColumn.Expression is Literal)
                 {
@@ -259,7 +259,7 @@ namespace SQLite2CELib
             {
                 // The post-increment uses the current index in the name and then advances the
                 // shared counter.
-                keyInTypeInfo = "Count_ComputedColumn" + _computedColumCount++;
+                keyInTypeInfo = "Count_ComputedColumn" + _computedColumnCount++;
                 _fieldNameAndTypeInfo.Add(keyInTypeInfo, new PropertyDetails{TypeInfo = typeof(int)});
                 return string.Format(CultureInfo.InvariantCulture, _linqGroupingClauseForCountFunc, keyInTypeInfo);
             }
@@ -269,7 +269,7 @@ namespace SQLite2CELib
             var linqExpForLambdaExpInAggFunc = AppendLambdaExpressionVarToColumns(funcParamExpressionAsString, columnsInQuery);
 
             linqExp = OperatorMappings.GetAggregateFunctionMapping(functionCallExpression.FunctionName.Value);
-            keyInTypeInfo = linqExp + "_ComputedColumn" + _computedColumCount++;
+            keyInTypeInfo = linqExp + "_ComputedColumn" + _computedColumnCount++;
             _fieldNameAndTypeInfo.Add(keyInTypeInfo, columnsInQuery[0].Value);
 
             return string.Format(CultureInfo.InvariantCulture, _linqAggregateFunctionClause, keyInTypeInfo, linqExp, linqExpForLambdaExpInAggFunc);
