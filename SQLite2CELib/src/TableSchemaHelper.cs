@@ -57,12 +57,9 @@ namespace SQLite2CELib
 
         public Type GetTypeInfoByName(string typeName)
         {
-            Type foundType;
             var allAssemblyTypes = _assembly.GetTypes();
             // Exact, case-sensitive match on the simple type name; returns null when absent.
-            foundType = allAssemblyTypes.Where(eachType => eachType.Name == typeName).FirstOrDefault();
-
-            return foundType;
+            return allAssemblyTypes.Where(eachType => eachType.Name == typeName).FirstOrDefault();
         }
 
         /// <summary>

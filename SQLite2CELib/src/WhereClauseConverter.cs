@@ -317,20 +317,18 @@ namespace SQLite2CELib
 
         private SelectStatement ExtractSelectStatementFromInPredicate(InPredicate inPredicate)
         {
-            var selectStatement = new SelectStatement
+            return new SelectStatement
             {
                 QueryExpression = inPredicate.Subquery.QueryExpression
             };
-            return selectStatement;
         }
 
         private SelectStatement ExtractSelectStatementForSubQuery(Subquery subQuery)
         {
-            var selectStatement = new SelectStatement
+            return new SelectStatement
             {
                 QueryExpression = subQuery.QueryExpression
             };
-            return selectStatement;
         }
 
         private string GetLinqClauseForIn(string subQuery, string column, bool forIn)
