@@ -71,7 +71,7 @@ namespace SQLite2CELib
             var initialQuotedIdentifiers = false;
 
             // The argument sets the parser's initial QUOTED_IDENTIFIER option.
-            var parser = new Microsoft.Data.Schema.ScriptDom.Sql.TSql100Parser(initialQuotedIdentifiers);
+            var parser = new TSql100Parser(initialQuotedIdentifiers);
             var sr = new StringReader(currentView.ViewQuery);
             var parseReturn = parser.Parse(sr, out parseErrors);
             var scriptObj = parseReturn as TSqlScript;

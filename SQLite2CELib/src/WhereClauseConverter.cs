@@ -75,14 +75,14 @@ namespace SQLite2CELib
         /// </summary>
         private void ExtractWhereClause(Expression whereClauseExpression, ref StringBuilder whereClause, ref List<KeyValuePair<string, PropertyDetails>> propertyInfoForColumns)
         {
-            Microsoft.Data.Schema.ScriptDom.Sql.BinaryExpression binaryExpression = null;
-            Microsoft.Data.Schema.ScriptDom.Sql.ParenthesisExpression parenthesisExpression = null;
+            BinaryExpression binaryExpression = null;
+            ParenthesisExpression parenthesisExpression = null;
             Errors currentErrors;
 
             #region whereClauseExpression is ParenthesisExpression
-            if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.ParenthesisExpression)
+            if (whereClauseExpression is ParenthesisExpression)
             {
-                parenthesisExpression = whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.ParenthesisExpression;
+                parenthesisExpression = whereClauseExpression as ParenthesisExpression;
                 // Parentheses are copied to the output so SQL precedence is preserved in the LINQ.
                 whereClause.Append("(");
                 ExtractWhereClause(parenthesisExpression.Expression, ref whereClause, ref propertyInfoForColumns);
@@ -91,25 +91,25 @@ namespace SQLite2CELib
             #endregion
 
             #region whereClauseExpression is Column
-            else if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.Column)
+            else if (whereClauseExpression is Column)
             {
                 KeyValuePair<string, PropertyDetails> columnInfo;
-                whereClause.Append(_utils.ExtractValFromColumn(whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.Column, out columnInfo, false));
+                whereClause.Append(_utils.ExtractValFromColumn(whereClauseExpression as Column, out columnInfo, false));
                 propertyInfoForColumns.Add(columnInfo);
             }
             #endregion
 
             #region whereClauseExpression is InPredicate
-            else if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.InPredicate)
+            else if (whereClauseExpression is InPredicate)
             {
-                whereClause.Append(" " + GenerateLinqForInPredicate(whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.InPredicate));
+                whereClause.Append(" " + GenerateLinqForInPredicate(whereClauseExpression as InPredicate));
             }
             #endregion
 
             #region whereClauseExpression is Literal
-            else if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.Literal)
+            else if (whereClauseExpression is Literal)
             {
-                whereClause.Append(" " + _utils.ExtractValFromLiteral(whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.Literal, null));
+                whereClause.Append(" " + _utils.ExtractValFromLiteral(whereClauseExpression as Literal, null));
             }
             #endregion
 
@@ -119,26 +119,26 @@ namespace SQLite2CELib
 
                 // Ternary and unary nodes are written here and then reach the binary check below,
                 // which returns for them.
-                if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.TernaryExpression)
+                if (whereClauseExpression is TernaryExpression)
                 {
-                    ProcessTernaryExpression(whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.TernaryExpression, ref whereClause);
+                    ProcessTernaryExpression(whereClauseExpression as TernaryExpression, ref whereClause);
                 }
 
                 #endregion
 
                 #region whereClauseExpression is UnaryExpression
 
-                if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.UnaryExpression)
+                if (whereClauseExpression is UnaryExpression)
                 {
-                    ProcessUnaryExpression(whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.UnaryExpression, ref whereClause, ref propertyInfoForColumns);
+                    ProcessUnaryExpression(whereClauseExpression as UnaryExpression, ref whereClause, ref propertyInfoForColumns);
                 }
 
                 #endregion
 
                 #region whereClauseExpression is BinaryExpression
-                if (whereClauseExpression is Microsoft.Data.Schema.ScriptDom.Sql.BinaryExpression)
+                if (whereClauseExpression is BinaryExpression)
                 {
-                    binaryExpression = whereClauseExpression as Microsoft.Data.Schema.ScriptDom.Sql.BinaryExpression;
+                    binaryExpression = whereClauseExpression as BinaryExpression;
                 }
                 else
                 {
@@ -168,10 +168,10 @@ namespace SQLite2CELib
                     // A subquery on the right is converted by its own select builder and wrapped
                     // in parentheses. If that fails, its errors are added to the shared list and
                     // the whole where clause stops with NotSupportedException.
-                    if (binaryExpression.SecondExpression is Microsoft.Data.Schema.ScriptDom.Sql.Subquery)
+                    if (binaryExpression.SecondExpression is Subquery)
                     {
                         var buildLinqForSelectStatement = new BuildLinqForSelectStatement();
-                        var generatedLinqInfo = buildLinqForSelectStatement.GenerateLinq(ExtractSelectStatementForSubQuery(binaryExpression.SecondExpression as Microsoft.Data.Schema.ScriptDom.Sql.Subquery), _schemaHelper, out currentErrors);
+                        var generatedLinqInfo = buildLinqForSelectStatement.GenerateLinq(ExtractSelectStatementForSubQuery(binaryExpression.SecondExpression as Subquery), _schemaHelper, out currentErrors);
 
                         if (generatedLinqInfo == null)
                         {

@@ -82,9 +82,9 @@ namespace SQLite2CEUI
         /// </summary>
         private void InitTempFileLocation()
         {
-            if (!System.IO.Directory.Exists(FileStorageLoc))
+            if (!Directory.Exists(FileStorageLoc))
             {
-                System.IO.Directory.CreateDirectory(FileStorageLoc);
+                Directory.CreateDirectory(FileStorageLoc);
             }
             else
             {
@@ -98,14 +98,14 @@ namespace SQLite2CEUI
         /// </summary>
         private void DeleteAllFilesInDir(string dirLocation)
         {
-            var filesInDir = System.IO.Directory.GetFiles(dirLocation);
+            var filesInDir = Directory.GetFiles(dirLocation);
             if (filesInDir != null && filesInDir.Count() > 0)
             {
                 foreach (var item in filesInDir)
                 {
                     try
                     {
-                        System.IO.File.Delete(item);
+                        File.Delete(item);
                     }
                     catch (UnauthorizedAccessException)
                     {
@@ -122,7 +122,7 @@ namespace SQLite2CEUI
         private string GenerateAssemblyFromSqlMetalClasses(string sqlMetalClassLocation)
         {
             CSharpCodeProvider provider = new CSharpCodeProvider();
-            CompilerParameters createCompilerParameters = new System.CodeDom.Compiler.CompilerParameters();
+            CompilerParameters createCompilerParameters = new CompilerParameters();
             createCompilerParameters.ReferencedAssemblies.Add("System.dll");
             createCompilerParameters.ReferencedAssemblies.Add("System.Data.dll");
             createCompilerParameters.ReferencedAssemblies.Add("System.Core.dll");
@@ -210,7 +210,7 @@ namespace SQLite2CEUI
                 // nothing.
                 string liteDbPath = (string)e.Argument;
                 string filenameToUse = Path.GetFileNameWithoutExtension(liteDbPath);
-                string sdfLocation = System.IO.Path.Combine(this.FileStorageLoc, filenameToUse + ".sdf");
+                string sdfLocation = Path.Combine(this.FileStorageLoc, filenameToUse + ".sdf");
 
                 Converter converter = new Converter();
                 // Output is forced into the temp folder with overwriteOutput true, so selecting
