@@ -202,7 +202,6 @@ namespace SQLite2CELib
 
             WrapQueryInsideBracket(ref second);
 
-            linq = new StringBuilder();
             linq.Append(first);
             linq.Append(".");
             linq.Append(OperatorMappings.GetCompoundExpressionMapping(binaryQueryExpression.BinaryQueryExpressionType,

@@ -35,11 +35,9 @@ namespace SQLite2CELib
             groupingFieldsSpecs = new Dictionary<string, List<PropertyDetails>>();
             var linq = new StringBuilder();
             ExpressionGroupingSpecification expressionGroupingSpecification;
-            IList<GroupingSpecification> groupSpecs;
-            groupSpecs = groupByClause.GroupingSpecifications;
             var groupingFieldPropertySpecs = new StringBuilder();
 
-            foreach (GroupingSpecification eachGroupingSpecification in groupSpecs)
+            foreach (GroupingSpecification eachGroupingSpecification in groupByClause.GroupingSpecifications)
             {
                 if (eachGroupingSpecification is ExpressionGroupingSpecification)
                 {

@@ -27,14 +27,11 @@ namespace SQLite2CELib
         public Dictionary<string, PropertyDetails> GetClassNameAndTypeInfo(string columnName)
         {
             var allAssemblyTypes = _assembly.GetTypes();
-            Type foundType = null;
             Dictionary<string, PropertyDetails> foundPropertyDetails = new Dictionary<string, PropertyDetails>();
             PropertyInfo foundProperty;
             foreach (var possibleType in allAssemblyTypes)
             {
-                foundType = possibleType;
-
-                PropertyInfo[] allPropertiesOnType = foundType.GetProperties();
+                PropertyInfo[] allPropertiesOnType = possibleType.GetProperties();
                 foundProperty =
                     allPropertiesOnType.Where(
                                               eachProperty =>
