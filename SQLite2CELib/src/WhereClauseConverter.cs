@@ -175,7 +175,7 @@ namespace SQLite2CELib
 
                         if (generatedLinqInfo == null)
                         {
-                            _errors.AddRange(currentErrors.ErrorMessages.AsEnumerable());
+                            _errors.AddRange(currentErrors.ErrorMessages);
                             throw new NotSupportedException("Error converting sub query");
                         }
                         whereClause.Append("(" + generatedLinqInfo.Linq.ToString() + ")");
@@ -303,7 +303,7 @@ namespace SQLite2CELib
 
             if (generatedLinqInfo == null)
             {
-                _errors.AddRange(currentErrors.ErrorMessages.AsEnumerable());
+                _errors.AddRange(currentErrors.ErrorMessages);
                 throw new NotSupportedException("Error converting sub query");
             }
 
@@ -312,7 +312,7 @@ namespace SQLite2CELib
             KeyValuePair<string, PropertyDetails> columnInfo;
             var columnExpression = _utils.ExtractValFromColumn(inPredicate.Expression as Column, out columnInfo, false);
 
-            return GetLinqClauseForIn(linqForSelect, columnExpression.ToString(), !inPredicate.NotDefined);
+            return GetLinqClauseForIn(linqForSelect, columnExpression, !inPredicate.NotDefined);
         }
 
         private SelectStatement ExtractSelectStatementFromInPredicate(InPredicate inPredicate)
