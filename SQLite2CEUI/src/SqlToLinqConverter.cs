@@ -34,8 +34,8 @@ namespace SQLite2CEUI
 
         private void btnBrowse_Click(object sender, EventArgs e)
         {
-            var showDialog = chooseSQLiteFileDialog.ShowDialog();
-            if (showDialog == DialogResult.OK)
+            var dialogResult = chooseSQLiteFileDialog.ShowDialog();
+            if (dialogResult == DialogResult.OK)
             {
                 txtSQLiteFilePath.Text = chooseSQLiteFileDialog.FileName;
             }
@@ -122,22 +122,22 @@ namespace SQLite2CEUI
         private string GenerateAssemblyFromSqlMetalClasses(string sqlMetalClassLocation)
         {
             CSharpCodeProvider provider = new CSharpCodeProvider();
-            CompilerParameters createCompilerParameters = new CompilerParameters();
-            createCompilerParameters.ReferencedAssemblies.Add("System.dll");
-            createCompilerParameters.ReferencedAssemblies.Add("System.Data.dll");
-            createCompilerParameters.ReferencedAssemblies.Add("System.Core.dll");
-            createCompilerParameters.ReferencedAssemblies.Add("System.Data.DataSetExtensions.dll");
-            createCompilerParameters.ReferencedAssemblies.Add("System.Data.Linq.dll");
-            createCompilerParameters.GenerateExecutable = false;
-            createCompilerParameters.GenerateInMemory = false;
+            CompilerParameters compilerParameters = new CompilerParameters();
+            compilerParameters.ReferencedAssemblies.Add("System.dll");
+            compilerParameters.ReferencedAssemblies.Add("System.Data.dll");
+            compilerParameters.ReferencedAssemblies.Add("System.Core.dll");
+            compilerParameters.ReferencedAssemblies.Add("System.Data.DataSetExtensions.dll");
+            compilerParameters.ReferencedAssemblies.Add("System.Data.Linq.dll");
+            compilerParameters.GenerateExecutable = false;
+            compilerParameters.GenerateInMemory = false;
             string asmFileName = Guid.NewGuid().ToString() + ".dll";
-            createCompilerParameters.OutputAssembly = Path.Combine(this.FileStorageLoc, asmFileName);
-            CompilerResults results = provider.CompileAssemblyFromFile(createCompilerParameters, sqlMetalClassLocation);
+            compilerParameters.OutputAssembly = Path.Combine(this.FileStorageLoc, asmFileName);
+            CompilerResults results = provider.CompileAssemblyFromFile(compilerParameters, sqlMetalClassLocation);
             if (results.Errors.HasErrors)
             {
                 throw new InvalidOperationException(string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>().Where(error => !error.IsWarning)));
             }
-            return createCompilerParameters.OutputAssembly;
+            return compilerParameters.OutputAssembly;
         }
 
         private void btnConvert_Click(object sender, EventArgs e)
