@@ -226,7 +226,7 @@ namespace SQLite2CELib
             GroupByConverter groupByConverter;
             Dictionary<string, List<PropertyDetails>> entitiesWithAmbiguousProps = null;
             fromClauseConverter = new FromClauseConverter(_schemaHelper, _utils);
-            _utils.TableAliasAndTableName = fromClauseConverter.TableNameAndAliasInfo;
+            _utils.TableAliasAndTableName = fromClauseConverter.TableAliasAndTableName;
             _fromClause = fromClauseConverter.Convert(querySpecs.FromClauses, ref _tablesInQuery, ref _entityNameAndLeftJoinedEntityName);
             if (querySpecs.WhereClause != null)
             {

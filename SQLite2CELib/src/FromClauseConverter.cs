@@ -40,7 +40,7 @@ namespace SQLite2CELib
             _tableAliasAndTableName = new Dictionary<string, string>();
         }
 
-        public Dictionary<string, string> TableNameAndAliasInfo
+        public Dictionary<string, string> TableAliasAndTableName
         {
             get
             {
