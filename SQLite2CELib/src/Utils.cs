@@ -53,7 +53,7 @@ namespace SQLite2CELib
                 // The owning class is picked from tables already in the query, restricted to the
                 // qualifier's class, so a column name shared by several tables binds to the named
                 // one.
-                matchingClassNameAndTypeInfo = GetFirstMatchingTableName(_tablesInQuery, classNameAndTypeInfo, tableTypeName);
+                matchingClassNameAndTypeInfo = GetFirstMatchingClassNameAndTypeInfo(_tablesInQuery, classNameAndTypeInfo, tableTypeName);
                 string result = "each" + GetModifiedTableName(tableTypeName) + "." 
                     + matchingClassNameAndTypeInfo.Value.Name;
 
@@ -69,7 +69,7 @@ namespace SQLite2CELib
             {
                 // Without a qualifier, the first table in query order that has this column wins.
                 // Ambiguous names bind by join order.
-                matchingClassNameAndTypeInfo = GetFirstMatchingTableName(_tablesInQuery, classNameAndTypeInfo, null);
+                matchingClassNameAndTypeInfo = GetFirstMatchingClassNameAndTypeInfo(_tablesInQuery, classNameAndTypeInfo, null);
 
                 if (matchingClassNameAndTypeInfo.Value == null)
                 {
@@ -169,7 +169,7 @@ namespace SQLite2CELib
             }
         }
 
-        private KeyValuePair<string, PropertyDetails> GetFirstMatchingTableName(List<string> tablesInQuery,
+        private KeyValuePair<string, PropertyDetails> GetFirstMatchingClassNameAndTypeInfo(List<string> tablesInQuery,
             Dictionary<string, PropertyDetails> classNameAndTypeInfo, string tableNameInQuery)
         {
             foreach (var tableName in tablesInQuery)
