@@ -154,14 +154,13 @@ namespace SQLite2CELib
                     {
                         firstQueryPropNameAndDetailsMappings.Add(fieldInfo.Key, fieldInfo.Value);
                     }
-                    _fieldNameAndTypeInfo.Clear();
                 }
                 else
                 {
                     first = ChangePropertyNameForAnonymousTypeInSelect(first, _fieldNameAndTypeInfo,
                                                                        firstQueryPropNameAndDetailsMappings);
-                    _fieldNameAndTypeInfo.Clear();
                 }
+                _fieldNameAndTypeInfo.Clear();
             }
             else if (binaryQueryExpression.FirstQueryExpression is BinaryQueryExpression)
             {
@@ -182,14 +181,13 @@ namespace SQLite2CELib
                     {
                         firstQueryPropNameAndDetailsMappings.Add(fieldInfo.Key, fieldInfo.Value);
                     }
-                    _fieldNameAndTypeInfo.Clear();
                 }
                 else
                 {
                     second = ChangePropertyNameForAnonymousTypeInSelect(second, _fieldNameAndTypeInfo,
                                                                        firstQueryPropNameAndDetailsMappings);
-                    _fieldNameAndTypeInfo.Clear();
                 }
+                _fieldNameAndTypeInfo.Clear();
             }
             else if (binaryQueryExpression.SecondQueryExpression is BinaryQueryExpression)
             {
