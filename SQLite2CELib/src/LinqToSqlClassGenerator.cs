@@ -38,13 +38,9 @@ namespace SQLite2CELib
             
             var ceDbDirName = ExtractCeDbDirName(ceDBPath);
 
-            string strCmdText;
-           
             // The output file is "<dir>\<dbname>.cs". For example, C:\db\Shop.sdf produces
             // C:\db\Shop.cs, and the context class is named Shop.
-            strCmdText = string.Format(CultureInfo.InvariantCulture, SqlMetalCmdFormat, ceDBPath, Path.Combine(ceDbDirName, fileNameWithExtn));
-
-            ExecCommand(strCmdText);
+            ExecCommand(string.Format(CultureInfo.InvariantCulture, SqlMetalCmdFormat, ceDBPath, Path.Combine(ceDbDirName, fileNameWithExtn)));
 
             CommentOutIncompatibleCtor(contextClassName, Path.Combine(ceDbDirName, fileNameWithExtn));
 
