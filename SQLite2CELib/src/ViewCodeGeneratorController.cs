@@ -133,7 +133,7 @@ namespace SQLite2CELib
             // Written to disk rather than kept in memory because the schema helper loads it by
             // file path.
             compileParams.GenerateInMemory = false;
-            compileParams.OutputAssembly = Path.Combine(Path.GetTempPath(), _folderLocForAssemblies, Guid.NewGuid().ToString() + ".dll");
+            compileParams.OutputAssembly = Path.Combine(Path.GetTempPath(), _folderLocForAssemblies, Guid.NewGuid() + ".dll");
 
             var results = csProvider.CompileAssemblyFromFile(compileParams, inputs.LocationOfSqlMetalClasses);
             foreach (var error in results.Errors.Cast<CompilerError>().Where(eachError => !eachError.IsWarning))

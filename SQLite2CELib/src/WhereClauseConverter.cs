@@ -178,7 +178,7 @@ namespace SQLite2CELib
                             _errors.AddRange(currentErrors.ErrorMessages);
                             throw new NotSupportedException("Error converting sub query");
                         }
-                        whereClause.Append("(" + generatedLinqInfo.Linq.ToString() + ")");
+                        whereClause.Append("(" + generatedLinqInfo.Linq + ")");
                     }
                     else
                     {
