@@ -19,7 +19,7 @@ namespace SQLite2CE.Tests
         {
             string folder = TestDatabase.NewFolder();
             var converter = new Converter();
-                        // One class name starting with another's tells a name from its prefix.
+            // One class name starting with another's tells a name from its prefix.
             string input = TestDatabase.Create(folder, TestDatabase.Shop + "CREATE TABLE OrdersArchive (Id INTEGER PRIMARY KEY, OrderId integer NOT NULL, Total real);");
             converter.Init(isVerbose: false, overwriteOutput: true, inPath: input,
                 outPath: Path.Combine(folder, "shop.sdf"), reportPath: Path.Combine(folder, "report.txt"), settingsPath: string.Empty,
