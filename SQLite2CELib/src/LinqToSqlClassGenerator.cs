@@ -113,8 +113,7 @@ namespace SQLite2CELib
 
         private string ExtractCeDbDirName(string ceDbPath)
         {
-            var fi = new FileInfo(ceDbPath);
-            return fi.DirectoryName;
+            return new FileInfo(ceDbPath).DirectoryName;
         }
 
         private void CommentOutIncompatibleCtor(string className,string fileNameWithExtn)
@@ -193,8 +192,7 @@ namespace SQLite2CELib
         {
             // The whole line is compared case-insensitively as a substring, so indentation and any
             // trailing text still match.
-            int matchingCtorsCount = ctorSignatures.Where(eachSignature => codeLine.ToLowerInvariant().IndexOf(eachSignature.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase) != -1).Count();
-            return matchingCtorsCount > 0;
+            return ctorSignatures.Where(eachSignature => codeLine.ToLowerInvariant().IndexOf(eachSignature.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase) != -1).Count() > 0;
         }
 
         #endregion

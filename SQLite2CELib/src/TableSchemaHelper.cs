@@ -66,9 +66,8 @@ namespace SQLite2CELib
         public string GetClassNameForTableName(string tableName)
         {
             var allAssemblyTypes = _assembly.GetTypes();
-            var classNameForTable = allAssemblyTypes.Where(eachType => string.Compare(eachType.Name, tableName.Replace(" " , string.Empty), StringComparison.InvariantCultureIgnoreCase) == 0).Select(eachType => eachType.Name)
+            return allAssemblyTypes.Where(eachType => string.Compare(eachType.Name, tableName.Replace(" " , string.Empty), StringComparison.InvariantCultureIgnoreCase) == 0).Select(eachType => eachType.Name)
                                                                                                                               .FirstOrDefault();
-            return classNameForTable;
         }
     }
 }

@@ -50,8 +50,7 @@ namespace SQLite2CELib
                 SqlMetalCodeAssemblyLoc = assemblyLocation,
             };
 
-            var viewCodeGenerator = new ViewCodeGenerator();
-            viewCodeGenerator.GenerateClass(viewCodeGeneratorInputs);
+            new ViewCodeGenerator().GenerateClass(viewCodeGeneratorInputs);
         }
 
         /// <summary>
