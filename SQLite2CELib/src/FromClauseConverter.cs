@@ -160,7 +160,7 @@ namespace SQLite2CELib
                     // This path always emits an inner join, even for a left outer join node.
                     // Unlike the second-source path, it appends no newline.
                     linqFromClause.AppendFormat(_linqQueryInnerJoinClause, typeNameForTableName,
-                         lhsExp.ToString(), rhsExp.ToString());
+                         lhsExp, rhsExp);
                 }
             }
             else

@@ -133,7 +133,7 @@ namespace SQLite2CELib
             {
                 // The date text is parsed at run time of the generated query with the current
                 // culture.
-                return "DateTime.Parse(\"" + literal.Value.ToString() + "\")";
+                return "DateTime.Parse(\"" + literal.Value + "\")";
             }
 
             switch (literal.LiteralType)
