@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.Schema.ScriptDom.Sql;
-using System.Globalization;
 
 namespace SQLite2CELib
 {
@@ -122,7 +121,7 @@ namespace SQLite2CELib
             {
                 // Booleans are stored as integers, so only "1" maps to true and any other literal
                 // becomes false.
-                return literal.Value.ToString(CultureInfo.InvariantCulture) == "1" ?
+                return literal.Value == "1" ?
                        bool.TrueString.ToLowerInvariant() : bool.FalseString.ToLowerInvariant();
             }
             else if (dotNetTypeForLiteralValue == typeof(string))
