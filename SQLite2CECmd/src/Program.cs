@@ -26,7 +26,7 @@ namespace SQLite2CECmd
       // so they are ignored silently.
       if (!ParseArgs(args))
       {
-        System.Console.WriteLine(
+        Console.WriteLine(
           @"SQLite2CECmd: Converts SQLite database into SQL Server Compact Edition database.
 
 Usage:
