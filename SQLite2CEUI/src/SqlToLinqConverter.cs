@@ -130,8 +130,7 @@ namespace SQLite2CEUI
             compilerParameters.ReferencedAssemblies.Add("System.Data.Linq.dll");
             compilerParameters.GenerateExecutable = false;
             compilerParameters.GenerateInMemory = false;
-            string asmFileName = Guid.NewGuid() + ".dll";
-            compilerParameters.OutputAssembly = Path.Combine(this.FileStorageLoc, asmFileName);
+            compilerParameters.OutputAssembly = Path.Combine(this.FileStorageLoc, Guid.NewGuid() + ".dll");
             CompilerResults results = provider.CompileAssemblyFromFile(compilerParameters, sqlMetalClassLocation);
             if (results.Errors.HasErrors)
             {
